@@ -1,0 +1,8 @@
+namespace Sellerix.Probability.Common.Enums
+{
+    public enum CustomParameterType
+    {
+        ConfigurationSource,
+        BaseItemProbabilityVersion
+    }
+}
