@@ -92,7 +92,7 @@ namespace Sellerix.Probability.Logic.Logics
             // Recomputed here because the limited list can hold repeats or omit entries, so its
             // total can differ from the slot's full sum.
             var sum = probabilityItems.Sum(x => x.Value);
-            var fisrtLimitedItemCount = 0;
+            var filledCount = 0;
             var result = new List<BaseItemIdLevel>();
 
             if (slotArea.HasLimit)
@@ -103,12 +103,12 @@ namespace Sellerix.Probability.Logic.Logics
 
                     // Limited items are placed first in list order. Once Count is reached, later
                     // items get count 0 and are skipped.
-                    count = Math.Min(slotArea.Count - fisrtLimitedItemCount, count);
+                    count = Math.Min(slotArea.Count - filledCount, count);
 
                     if (count > 0)
                     {
                         result.Add(item.Key);
-                        fisrtLimitedItemCount += count;
+                        filledCount += count;
                     }
                 }
             }
@@ -116,15 +116,15 @@ namespace Sellerix.Probability.Logic.Logics
             // Fills the slot up to Count. Each pick fills as many places as its parsed Value,
             // capped at what is left. With Count 5 and picks of Value 3 then 4, the slot gets 3,
             // then min(2, 4) = 2, and stops.
-            while (fisrtLimitedItemCount < slotArea.Count)
+            while (filledCount < slotArea.Count)
             {
                 var randomElement = GetRandomElement(probabilityItems, sum);
                 result.Add(randomElement);
 
                 var count = int.Parse(randomElement.Value);
 
-                count = Math.Min(slotArea.Count - fisrtLimitedItemCount, count);
-                fisrtLimitedItemCount += count;
+                count = Math.Min(slotArea.Count - filledCount, count);
+                filledCount += count;
             }
 
             return result;
