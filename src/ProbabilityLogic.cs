@@ -177,18 +177,18 @@ namespace Sellerix.Probability.Logic.Logics
                 throw new Exception("List is empty");
             }
 
-            var probabilityItem = RandomRange(0, sum);
+            var draw = RandomRange(0, sum);
 
             foreach (var keyValuePair in keyValuePairs)
             {
                 // Cumulative walk over the weights. For weights 2, 3 and 5 (sum 10) and a draw of
                 // 4: 4 > 2, so it drops to 2, and 2 <= 3 picks the second entry.
-                if (probabilityItem <= keyValuePair.Value)
+                if (draw <= keyValuePair.Value)
                 {
                     return keyValuePair.Key;
                 }
 
-                probabilityItem -= keyValuePair.Value;
+                draw -= keyValuePair.Value;
             }
             // Reached only when the draw is left above every weight, for example when the draw
             // equals the sum after floating-point rounding. The last entry takes it.
@@ -202,16 +202,16 @@ namespace Sellerix.Probability.Logic.Logics
                 throw new Exception("List is empty");
             }
 
-            var probabilityItem = RandomRange(0, sum);
+            var draw = RandomRange(0, sum);
 
             foreach (var keyValuePair in keyValuePairs)
             {
-                if (probabilityItem <= keyValuePair.Value)
+                if (draw <= keyValuePair.Value)
                 {
                     return keyValuePair;
                 }
 
-                probabilityItem -= keyValuePair.Value;
+                draw -= keyValuePair.Value;
             }
             return keyValuePairs[keyValuePairs.Count - 1];
         }
