@@ -144,8 +144,7 @@ namespace Sellerix.Probability.Logic.Logics
             // appear more than once.
             while (i < slotArea.DropSlotLimit.Limit.Value)
             {
-                var probabilityItem = GetRandomProbabilityItem(slotArea.ProbabilityItems, sum);
-                result.Add(probabilityItem);
+                result.Add(GetRandomProbabilityItem(slotArea.ProbabilityItems, sum));
                 i++;
             }
             return result;
@@ -157,9 +156,7 @@ namespace Sellerix.Probability.Logic.Logics
             // that table rather than returned.
             if (BaseItemProbabilityService.Select(context).ContainsKey(baseItemIdLevel.BaseItemId))
             {
-                var items = Get(baseItemIdLevel.BaseItemId, context);
-
-                foreach (var item in items)
+                foreach (var item in Get(baseItemIdLevel.BaseItemId, context))
                 {
                     yield return item;
                 }
